@@ -112,12 +112,12 @@ public class InstallerTests : IDisposable {
         var pendingDeletions = @"Software\Microsoft\VisualStudio\14.0\ExtensionManager\PendingDeletions";
         using(var key = Registry.CurrentUser.CreateSubKey(pendingDeletions)) {
             key.SetValue("ours", ExtensionPath(vs2015) + "\\");
-            key.SetValue("other", Path.Combine(vs2015, "Common7", "IDE", "Extensions", "Other") + "\\");
+            key.SetValue("other", Path.Combine(ExtensionsFolder(vs2015), "Other") + "\\");
         }
         var leftOver = Path.Combine(ExtensionPath(vs2015), "left-over.txt");
         Directory.CreateDirectory(ExtensionPath(vs2015));
         File.WriteAllText(leftOver, "");
-        var configChanged = Path.Combine(vs2015, "Common7", "IDE", "Extensions", "extensions.configurationchanged");
+        var configChanged = Path.Combine(ExtensionsFolder(vs2015), "extensions.configurationchanged");
         File.WriteAllText(configChanged, "");
         File.SetLastWriteTime(configChanged, new DateTime(2000, 1, 1));
 
@@ -131,7 +131,7 @@ public class InstallerTests : IDisposable {
         }
         Assert.False(File.Exists(leftOver));
         Assert.True(File.GetLastWriteTime(configChanged) > new DateTime(2000, 1, 1));
-        Assert.False(File.Exists(Path.Combine(vs2017, "Common7", "IDE", "Extensions", "extensions.configurationchanged")));
+        Assert.False(File.Exists(Path.Combine(ExtensionsFolder(vs2017), "extensions.configurationchanged")));
     }
 
     // The child installer in MainInstaller's Installers, with the context that a host hands on to it.
@@ -150,10 +150,10 @@ public class InstallerTests : IDisposable {
     }
 
     string MakeVisualStudio(string name, bool devEnv = true) {
-        var ide = Path.Combine(_root, name, "Common7", "IDE");
-        Directory.CreateDirectory(Path.Combine(ide, "Extensions"));
-        if(devEnv) File.WriteAllText(Path.Combine(ide, "devenv.exe"), "");
-        return Path.Combine(_root, name);
+        var vs = Path.Combine(_root, name);
+        Directory.CreateDirectory(ExtensionsFolder(vs));
+        if(devEnv) File.WriteAllText(Path.Combine(vs, "Common7", "IDE", "devenv.exe"), "");
+        return vs;
     }
 
     // Mono runs the file in real folders, and File.Exists looks for the one name with backslashes in it,
@@ -175,8 +175,12 @@ public class InstallerTests : IDisposable {
         }
     }
 
+    static string ExtensionsFolder(string vs) {
+        return Path.Combine(vs, "Common7", "IDE", "Extensions");
+    }
+
     static string ExtensionPath(string vs) {
-        return Path.Combine(vs, "Common7", "IDE", "Extensions", ExtensionName);
+        return Path.Combine(ExtensionsFolder(vs), ExtensionName);
     }
 
     static void AssertFiles(string vs, params string[] expected) {
