@@ -177,14 +177,16 @@ namespace DevExtreme.AspNet.Mvc.Installer {
         void DecodeSpaces() {
             var pathsWithEncodedSpaces = Directory.EnumerateFileSystemEntries(_extensionPath, "*", SearchOption.AllDirectories)
                 .Where(path => Path.GetFileName(path).Contains("%20"))
+                .OrderByDescending(path => path.Length)
                 .ToArray();
 
             foreach(var path in pathsWithEncodedSpaces) {
                 // Only directories are renamed; files whose names contain %20 are left as they
-                // are. Example: "My%20App" becomes "My App".
+                // are. Example: "My%20App" becomes "My App". Deeper paths come first, so a folder is
+                // renamed before the folder that holds it, and only its own name changes.
                 if(Directory.Exists(path)) {
                     try {
-                        Directory.Move(path, path.Replace("%20", " "));
+                        Directory.Move(path, Path.Combine(Path.GetDirectoryName(path), Path.GetFileName(path).Replace("%20", " ")));
                     } catch(Exception e) {
                         _logger(e.Message + " path = " + path);
                     }

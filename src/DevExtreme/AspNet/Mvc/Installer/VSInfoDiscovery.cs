@@ -99,8 +99,9 @@ namespace DevExtreme.AspNet.Mvc.Installer {
         }
 
         static string ReadInstallPathFromRegistry(string version) {
-            var rk = GetInstalledVisualStudioRegistryKey();
-            return rk == null ? null : (string)rk.GetValue(version);
+            using(var rk = GetInstalledVisualStudioRegistryKey()) {
+                return rk == null ? null : (string)rk.GetValue(version);
+            }
         }
 
         /// <summary>
