@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using DevExpress.Internal;
 
 namespace DevExtreme.AspNet.Mvc.Installer {
     /// <summary>
@@ -66,9 +67,7 @@ namespace DevExtreme.AspNet.Mvc.Installer {
                     continue;
                 }
 
-                // The folder name carries 23.2, which matches MajorVersion in AssemblyInfo and
-                // must change along with it.
-                _xcopyHelpers.Add(new ExtensionXCopyHelper(vs, "DevExtreme.AspNet.Mvc_23.2", msg => Log(msg)));
+                _xcopyHelpers.Add(new ExtensionXCopyHelper(vs, "DevExtreme.AspNet.Mvc_" + AssemblyInfo.MajorVersion, msg => Log(msg)));
             }
 
             _initialized = true;
